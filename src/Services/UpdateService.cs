@@ -42,6 +42,8 @@ public static class UpdateService
             if (manifest?["version"]?.GetValue<string>() is not { } text || !Version.TryParse(text, out Version? version)
                 || manifest["url"]?.GetValue<string>() is not { } url)
                 throw new InvalidOperationException("The update manifest has no version or url.");
+            // "1.2" counts as 1.2.0, so that the settings window can show three parts.
+            if (version.Build < 0) version = new Version(version.Major, version.Minor, 0);
             Version current = typeof(UpdateService).Assembly.GetName().Version ?? new Version(0, 0);
             return version > current ? new UpdateInfo(version, new Uri(endpoint, url)) : null;
         }

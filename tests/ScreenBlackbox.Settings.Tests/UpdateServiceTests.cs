@@ -42,10 +42,10 @@ public sealed class UpdateServiceTests : IDisposable
     public async Task ANewerVersionIsOfferedWithItsInstallerUrl()
     {
         Assert.True(UpdateService.IsConfigured);
-        Manifest("""{"version": "9.1.0", "url": "setup/installer.exe"}""");
+        Manifest("""{"version": "9.1", "url": "setup/installer.exe"}""");
         UpdateInfo? update = await UpdateService.CheckAsync();
         Assert.NotNull(update);
-        Assert.Equal(new Version(9, 1, 0), update.Version);
+        Assert.Equal("9.1.0", update.Version.ToString(3));
         Assert.Equal(new Uri(new Uri(UpdateService.Endpoint), "setup/installer.exe"), update.Url);
 
         Manifest("""{"version": "1.0.0", "url": "setup/installer.exe"}""");
