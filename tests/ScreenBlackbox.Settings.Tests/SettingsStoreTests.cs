@@ -18,6 +18,7 @@ public sealed class SettingsStoreTests : IDisposable
         var store = new SettingsStore(FilePath);
         store.Set("audio.desktop", "volume", 150);
         store.Set("replay", "folder", "D:\\Clips");
+        store.Set("replay", "enabled", false);
         Assert.Equal(150, store.GetInt("audio.desktop", "volume", 100, 0, 200));
         store.Flush();
 
@@ -26,6 +27,7 @@ public sealed class SettingsStoreTests : IDisposable
         var reread = new SettingsStore(FilePath);
         Assert.Equal(150, reread.GetInt("audio.desktop", "volume", 100, 0, 200));
         Assert.Equal("D:\\Clips", reread.GetString("replay", "folder", ""));
+        Assert.False(reread.GetBool("replay", "enabled", true));
     }
 
     [Fact]
@@ -49,7 +51,7 @@ public sealed class SettingsStoreTests : IDisposable
         Assert.Equal(60, store.GetInt("video", "name", 60, 10, 240));
         Assert.Equal(60, store.GetInt("video", "half", 60, 10, 240));
         Assert.Equal(60, store.GetInt("audio", "fps", 60, 10, 240));
-        Assert.True(store.GetBool("video", "flag", true));
+        Assert.False(store.GetBool("video", "flag", false));
         Assert.Equal("fallback", store.GetString("video", "fps", "fallback"));
 
         File.WriteAllText(FilePath, "{ not json");
