@@ -10,7 +10,7 @@ public sealed class Timeline : FrameworkElement
 {
     private const double RulerHeight = 20;
     private const double LaneHeight = 20;
-    private const double LaneCount = 2;
+    private const int LaneCount = 2;
     /// <summary>A press that moves less than this many pixels is a click (seek), not a selection.</summary>
     private const double DragThreshold = 3;
 
@@ -138,7 +138,7 @@ public sealed class Timeline : FrameworkElement
     private IEnumerable<(Subtitle Sub, Rect Bar)> SubtitleBars()
     {
         if (_model is null) yield break;
-        var laneEnds = new double[(int)LaneCount];
+        var laneEnds = new double[LaneCount];
         double top = ActualHeight - LaneHeight * LaneCount;
         foreach (Subtitle sub in _model.Subtitles.OrderBy(s => s.Start))
         {
