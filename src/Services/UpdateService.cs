@@ -23,7 +23,7 @@ public static class UpdateService
     /// <summary>
     /// The manifest's URL, from the build property UpdateEndpoint; empty unless a build sets it.
     /// </summary>
-    public static string Endpoint =>
+    public static string Endpoint { get; } =
         typeof(UpdateService).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(a => a.Key == "UpdateEndpoint")?.Value ?? "";
 
