@@ -534,6 +534,7 @@ public sealed class SettingsViewModel : ObservableObject
         OnPropertyChanged(nameof(MicDevice));
         OnPropertyChanged(nameof(BufferSeconds));
         OnPropertyChanged(nameof(EngineStatusText));
+        OnPropertyChanged(nameof(BufferFolderInfo));
         OnPropertyChanged(nameof(Estimate));
         OnPropertyChanged(nameof(EstimateWarning));
     }
