@@ -124,6 +124,7 @@ public partial class EditorWindow : Window
     {
         if (_exportCancel is not null) return;
         path = Path.GetFullPath(path);
+        if (_commitTimer.IsEnabled) CommitHistory(); // 대기 중인 변경도 편집으로 세고 묻는다
         if (_model is not null && HasUnsavedEdits)
         {
             if (MessageBox.Show(this, T("Editor.DiscardEdits"), T("Editor.Title"),
@@ -987,6 +988,9 @@ public partial class EditorWindow : Window
     private void OnSubtitleMouseDown(object sender, MouseButtonEventArgs e)
     {
         if (_model is null || sender is not FrameworkElement { Tag: Subtitle sub }) return;
+        // Set before the tab is checked, so the Refresh that runs does not rebuild away the pressed
+        // element before it captures the mouse.
+        _draggedSubtitle = sub;
         Pause();
         SubtitleTab.IsChecked = true;
         SubtitleList.SelectedItem = sub;
@@ -994,7 +998,6 @@ public partial class EditorWindow : Window
         // This stores the offset from the anchor point to the mouse, so the line does not jump to
         // the cursor on the first move.
         _subtitleGrab = mouse - new Point(sub.X * SubtitleLayer.Width, sub.Y * SubtitleLayer.Height);
-        _draggedSubtitle = sub;
         ((FrameworkElement)sender).CaptureMouse();
         e.Handled = true;
     }
@@ -1139,13 +1142,13 @@ public partial class EditorWindow : Window
     private void OnShowExported(object sender, RoutedEventArgs e)
     {
         if (_exportedFile is null) return;
-        Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + _exportedFile + "\"") { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + _exportedFile + "\"") { UseShellExecute = true })?.Dispose();
     }
 
     private void OnPlayExported(object sender, RoutedEventArgs e)
     {
         if (_exportedFile is null) return;
-        Process.Start(new ProcessStartInfo(_exportedFile) { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo(_exportedFile) { UseShellExecute = true })?.Dispose();
     }
 
     private void OnOpenOther(object sender, RoutedEventArgs e) => AskForFile();

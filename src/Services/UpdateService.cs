@@ -90,5 +90,5 @@ public static class UpdateService
     }
 
     /// <summary>Starts the installer through the shell.</summary>
-    public static void Install(string path) => Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+    public static void Install(string path) => Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose();
 }
