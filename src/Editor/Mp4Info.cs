@@ -37,31 +37,31 @@ public static class Mp4Info
 	{
 		var mdia = Find(d, start, end, "mdia");
 		if (mdia is null) return null;
-		var hdlr = Find(d, mdia.Value.Item1, mdia.Value.Item2, "hdlr");
+		var hdlr = Find(d, mdia.Value.Start, mdia.Value.End, "hdlr");
 		// The handler type sits 8 bytes into the hdlr body, after version/flags and pre_defined.
-		if (hdlr is null || hdlr.Value.Item2 - hdlr.Value.Item1 < 12
-			|| Encoding.ASCII.GetString(d, hdlr.Value.Item1 + 8, 4) != "vide")
+		if (hdlr is null || hdlr.Value.End - hdlr.Value.Start < 12
+			|| Encoding.ASCII.GetString(d, hdlr.Value.Start + 8, 4) != "vide")
 			return null;
-		var mdhd = Find(d, mdia.Value.Item1, mdia.Value.Item2, "mdhd");
-		var stsz = Find(d, mdia.Value.Item1, mdia.Value.Item2, "minf", "stbl", "stsz");
-		if (mdhd is null || stsz is null || stsz.Value.Item2 - stsz.Value.Item1 < 12)
+		var mdhd = Find(d, mdia.Value.Start, mdia.Value.End, "mdhd");
+		var stsz = Find(d, mdia.Value.Start, mdia.Value.End, "minf", "stbl", "stsz");
+		if (mdhd is null || stsz is null || stsz.Value.End - stsz.Value.Start < 12)
 			return null;
 		uint timescale;
 		ulong duration;
 		// Version 1 uses 64-bit creation and modification times, which pushes timescale to 20 and
 		// duration to 24.
-		if (d[mdhd.Value.Item1] == 1)
+		if (d[mdhd.Value.Start] == 1)
 		{
-			timescale = BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(mdhd.Value.Item1 + 20));
-			duration = BinaryPrimitives.ReadUInt64BigEndian(d.AsSpan(mdhd.Value.Item1 + 24));
+			timescale = BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(mdhd.Value.Start + 20));
+			duration = BinaryPrimitives.ReadUInt64BigEndian(d.AsSpan(mdhd.Value.Start + 24));
 		}
 		else
 		{
-			timescale = BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(mdhd.Value.Item1 + 12));
-			duration = BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(mdhd.Value.Item1 + 16));
+			timescale = BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(mdhd.Value.Start + 12));
+			duration = BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(mdhd.Value.Start + 16));
 		}
 		// Sample count follows version/flags and the fixed sample size.
-		var count = BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(stsz.Value.Item1 + 8));
+		var count = BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(stsz.Value.Start + 8));
 		if (timescale == 0 || duration == 0 || count == 0)
 			return null;
 		// For example 1800 × 30000 / 1801800 = 29.97, within 0.05 of 30, so 30 is returned; 12.5
