@@ -221,8 +221,8 @@ public sealed class SettingsViewModel : ObservableObject
         get
         {
             double worst = WorstCaseBytes();
-            int ms = int.Parse(BufferSeconds);
-            return string.Format(T("Video.Estimate"), FormatBytes(worst), FormatDuration(ms));
+            int seconds = int.Parse(BufferSeconds);
+            return string.Format(T("Video.Estimate"), FormatBytes(worst), FormatDuration(seconds));
         }
     }
 
@@ -231,12 +231,12 @@ public sealed class SettingsViewModel : ObservableObject
     {
         get
         {
-            double fit = BufferFreeBytes;
+            double free = BufferFreeBytes;
             // A warning needs 1 GiB of headroom. For example, a 712 MB estimate with 1.5 GB free
             // warns, because 712 MB + 1024 MB exceeds 1536 MB. An unreadable drive reports
             // double.MaxValue, so it never warns.
-            if (WorstCaseBytes() + 1024d * 1024 * 1024 <= fit) return "";
-            return string.Format(T("Video.Estimate.Limit"), FormatBytes(fit));
+            if (WorstCaseBytes() + 1024d * 1024 * 1024 <= free) return "";
+            return string.Format(T("Video.Estimate.Limit"), FormatBytes(free));
         }
     }
 
@@ -410,7 +410,7 @@ public sealed class SettingsViewModel : ObservableObject
     }
     private bool _engineRunning;
 
-    /// <summary>XAML의 Visibility 바인딩이 불리언 역변환을 표준으로 이기지 않으므로 따로 준다.</summary>
+    /// <summary>XAML의 Visibility 바인딩이 불리언 역변환을 표준으로 지원하지 않으므로 따로 준다.</summary>
     public bool EngineStopped => !_engineRunning;
 
     public string EngineStatusText => T(_engineRunning ? "Engine.Running" : "Engine.Stopped");
