@@ -21,11 +21,11 @@ namespace ScreenBlackbox.Settings.Editor;
 /// <summary>영상 편집기 창. 모델은 <see cref="EditModel"/>이, 히스토리는 <see cref="EditHistory"/>가, 인코딩은 <see cref="ExportRunner"/>가 맡고 여기는 UI뿐이다.</summary>
 public partial class EditorWindow : Window
 {
+    private const string DefaultFont = "Malgun Gothic";
     /// <summary>
     /// HandleSize is the hit tolerance on each axis around a handle's centre, so the grab area is
     /// 20 px square while only a 10 px square is drawn.
     /// </summary>
-    private const string DefaultFont = "Malgun Gothic";
     private const double HandleSize = 10;
     // ---- 창 ----
 
@@ -361,14 +361,14 @@ public partial class EditorWindow : Window
         // A change still waiting on the timer is committed first, so undo steps back from the
         // latest edit instead of dropping it.
         if (_commitTimer.IsEnabled) CommitHistory();
-        if (_history.CanUndo) Restore(_history.Undo()!);
+        if (_history.CanUndo) Restore(_history.Undo());
     }
 
     private void Redo()
     {
         if (_model is null) return;
         if (_commitTimer.IsEnabled) CommitHistory();
-        if (_history.CanRedo) Restore(_history.Redo()!);
+        if (_history.CanRedo) Restore(_history.Redo());
     }
 
     private void UpdateUndoButtons()
@@ -987,7 +987,7 @@ public partial class EditorWindow : Window
 
     private void OnSubtitleMouseDown(object sender, MouseButtonEventArgs e)
     {
-        if (_model is null || sender is not FrameworkElement { Tag: Subtitle sub }) return;
+        if (_model is null || sender is not FrameworkElement { Tag: Subtitle sub } view) return;
         // Set before the tab is checked, so the Refresh that runs does not rebuild away the pressed
         // element before it captures the mouse.
         _draggedSubtitle = sub;
@@ -998,7 +998,7 @@ public partial class EditorWindow : Window
         // This stores the offset from the anchor point to the mouse, so the line does not jump to
         // the cursor on the first move.
         _subtitleGrab = mouse - new Point(sub.X * SubtitleLayer.Width, sub.Y * SubtitleLayer.Height);
-        ((FrameworkElement)sender).CaptureMouse();
+        view.CaptureMouse();
         e.Handled = true;
     }
 
@@ -1177,16 +1177,16 @@ public partial class EditorWindow : Window
         if (ctrl && e.Key == Key.Y && Keyboard.FocusedElement is not TextBoxBase) { Redo(); e.Handled = true; return; }
         if (Keyboard.FocusedElement is TextBoxBase or ComboBox || ctrl) return; // 입력 중인 상자에서는 재생 단축키가 글자 입력을 막지 않는다
 
-        var fine = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
+        var bySecond = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
         switch (e.Key)
         {
             case Key.Space: OnPlayPause(this, e); break;
             // With Shift held, the step is a full second; otherwise it is one frame.
-            case Key.Left: Step(fine ? -1 : -(_model!.FrameTime)); break;
-            case Key.Right: Step(fine ? 1 : _model!.FrameTime); break;
+            case Key.Left: Step(bySecond ? -1 : -_model.FrameTime); break;
+            case Key.Right: Step(bySecond ? 1 : _model.FrameTime); break;
             case Key.Home: Pause(); Seek(0); break;
             // End lands one frame before the clip end, the same place playback stops.
-            case Key.End: Pause(); Seek(_model!.Duration - _model.FrameTime); break;
+            case Key.End: Pause(); Seek(_model.Duration - _model.FrameTime); break;
             case Key.I: MarkStart(); break;
             case Key.O: MarkEnd(); break;
             // Delete removes the selected subtitle in the subtitle tab. Otherwise it removes the
